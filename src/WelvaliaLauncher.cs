@@ -14,7 +14,7 @@ static class WelvaliaLauncher
     [STAThread]
     static int Main()
     {
-        string prove = Environment.GetEnvironmentVariable("WELVALIA_EXE_PLAN");
+        string plan = Environment.GetEnvironmentVariable("WELVALIA_EXE_PLAN");
         string root = Path.GetDirectoryName(Path.GetFullPath(Assembly.GetExecutingAssembly().Location));
         string engine = Path.Combine(Path.Combine(root, "engine"), EngineName);
         string launcher = Path.Combine(root, "launcher");
@@ -22,10 +22,10 @@ static class WelvaliaLauncher
         // fix it.
         if (!File.Exists(engine) || !File.Exists(Path.Combine(launcher, "project.godot")))
         {
-            if (!string.IsNullOrEmpty(prove))
+            if (!string.IsNullOrEmpty(plan))
             {
                 // Plan mode never shows a dialog. It still exits with 1.
-                Write(prove, "{\"result\":\"missing\"}");
+                Write(plan, "{\"result\":\"missing\"}");
                 return 1;
             }
             MessageBox.Show(
@@ -44,9 +44,9 @@ static class WelvaliaLauncher
         // Arguments after " -- " go to the launcher project rather than to the engine.
         string arguments = "--path " + Quote(launcher) + " -- " + Quote("--package=" + root);
 
-        if (!string.IsNullOrEmpty(prove))
+        if (!string.IsNullOrEmpty(plan))
         {
-            Write(prove, "{\"result\":\"start\",\"engine\":" + Json(engine) +
+            Write(plan, "{\"result\":\"start\",\"engine\":" + Json(engine) +
                 ",\"arguments\":" + Json(arguments) +
                 ",\"launcher\":" + Json(newer == null ? "bundled" : Path.GetFileName(newer)) + "}");
             return 0;
