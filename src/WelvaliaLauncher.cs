@@ -53,11 +53,11 @@ static class WelvaliaLauncher
         }
         try
         {
-            ProcessStartInfo i = new ProcessStartInfo(engine, arguments);
-            i.UseShellExecute = false;
-            i.WorkingDirectory = root;
+            ProcessStartInfo startInfo = new ProcessStartInfo(engine, arguments);
+            startInfo.UseShellExecute = false;
+            startInfo.WorkingDirectory = root;
             // The launcher does not wait for the engine, so 0 means only that the engine started.
-            Process.Start(i);
+            Process.Start(startInfo);
             return 0;
         }
         catch (Exception ex)
